@@ -31,7 +31,7 @@ namespace SilentPresenter
     internal static class Program
     {
         private const string HelpText =
-            "발표 모드 (SilentPresenter) 1.0.0\n" +
+            "발표 모드 (SilentPresenter) " + AppInfo.Version + "\n" +
             "\n" +
             "사용법:\n" +
             "  SilentPresenter.exe                설정 창 열기\n" +
@@ -67,6 +67,7 @@ namespace SilentPresenter
             {
                 AppSettings settings = AppSettings.Load();
                 PresenterEngine engine = new PresenterEngine(settings);
+                engine.RestoreFromRuntimeState();
                 foreach (string line in engine.DescribeState())
                 {
                     ConsoleHost.WriteLine(line);
