@@ -1,0 +1,208 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+namespace SilentPresenter.Tests
+{
+    /// <summary>
+    /// The window and tray jobs, on MainForm joined to an engine as Program joins them, under Xvfb.
+    /// A click is the control's own OnClick; the hotkey is WM_HOTKEY through MainForm.WndProc.
+    /// </summary>
+    [Collection("host")]
+    public class WindowTests
+    {
+        static T Field<T>(object target, string name)
+        {
+            return (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
+        }
+
+        static object Call(object target, string name, params object[] args)
+        {
+            Type type = target.GetType();
+            MethodInfo method = null;
+            for (; method == null && type != null; type = type.BaseType)
+                method = type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+            return method.Invoke(target, args);
+        }
+
+        static void Click(Control control) { Call(control, "OnClick", EventArgs.Empty); }
+
+        static ToolStripItem TrayItem(MainForm form, string text)
+        {
+            Call(form, "BuildTrayMenu");
+            return Field<ContextMenuStrip>(form, "_menu").Items.Cast<ToolStripItem>().First(i => i.Text == text);
+        }
+
+        static List<string> SummaryRows(MainForm form)
+        {
+            return Field<RowsCard>(form, "_rowsCard").Rows.Select(r => r.Label + "=" + r.Value).ToList();
+        }
+
+        static MainForm Open(AppSettings settings, PresenterEngine engine)
+        {
+            var form = new MainForm(settings, engine);
+            form.Show();
+            Application.DoEvents();
+            return form;
+        }
+
+        static void Exit(MainForm form)
+        {
+            var exit = form.Controls.OfType<LinkLabel>().Single(l => l.Text == "프로그램 종료");
+            Call(exit, "OnLinkClicked", new LinkLabelLinkClickedEventArgs(exit.Links[0]));
+            Assert.True(form.IsDisposed);
+        }
+
+        [Fact]
+        public void WindowShowsItsCardsButtonSwitchesAndNote()
+        {
+            using (new TestHome())
+            {
+                var form = Open(new AppSettings(), new PresenterEngine(new AppSettings()));
+                Assert.Equal("발표 모드", form.Text);
+                Assert.Equal("발표 모드 꺼짐", Field<StatusCard>(form, "_statusCard").Headline);
+                Assert.Equal("발표 모드 시작", Field<PillButton>(form, "_button").Text);
+                var captions = Field<CardPanel>(form, "_optionsCard").Controls.OfType<SwitchRow>().Select(r => r.Caption).ToList();
+                Assert.Equal(new[] { "방해 금지 / 집중 지원", "다른 앱 소리 음소거", "브라우저 소리 유지 (YouTube 등)",
+                                     "화면 보호기·절전 방지", "프레젠테이션 자동 감지", "Windows 시작 시 자동 실행" }, captions);
+                Assert.Contains("다른 앱 소리=—", SummaryRows(form));
+                Assert.Contains(form.Controls.OfType<Label>(), l => l.Text.StartsWith("우선 순위 알림"));
+
+                form.Close();                     // closing only hides to the tray
+                Assert.False(form.Visible);
+                Assert.False(form.IsDisposed);
+                Exit(form);
+            }
+        }
+
+        [Fact]
+        public void HiddenStartAndTrayMenuPreview()
+        {
+            using (new TestHome())
+            {
+                var form = new MainForm(new AppSettings(), new PresenterEngine(new AppSettings())) { StartHidden = true };
+                form.Show();
+                Application.DoEvents();
+                Assert.False(form.Visible);
+
+                form.ShowMenuPreview(320, 220);
+                var menu = Field<ContextMenuStrip>(form, "_menu");
+                Assert.True(menu.Visible);
+                Assert.Equal(new[] { "발표 모드", "대기 중 · 알림 정상", "", "발표 모드 켜기", "설정 창 열기", "",
+                                     "방해 금지 / 집중 지원", "다른 앱 소리 음소거", "브라우저 소리 유지", "프레젠테이션 자동 감지", "", "종료" },
+                             menu.Items.Cast<ToolStripItem>().Select(i => i.Text ?? ""));
+                menu.Close();
+                menu.Items.Cast<ToolStripItem>().First(i => i.Text == "설정 창 열기").PerformClick();
+                Assert.True(form.Visible);
+                Exit(form);
+            }
+        }
+
+        [Fact]
+        public void ButtonTrayActionAndHotkeyEachSwitchTheMode()
+        {
+            using (var home = new TestHome())
+            {
+                var settings = new AppSettings { DoNotDisturb = false, MuteAudio = false };
+                var engine = new PresenterEngine(settings);
+                var form = Open(settings, engine);
+
+                Click(Field<PillButton>(form, "_button"));
+                TestHome.Pump(() => engine.Active && !Field<bool>(form, "_busy"));
+                Assert.Equal("started", home.Read("presentation"));
+                Assert.Contains("화면 보호기·절전=방지 중", SummaryRows(form));
+                Assert.Contains("프레젠테이션 설정=적용 중", SummaryRows(form));
+                Assert.Equal("발표 모드 끄기 (원래대로)", Field<PillButton>(form, "_button").Text);
+
+                TrayItem(form, "발표 모드 끄기").PerformClick();
+                TestHome.Pump(() => !engine.Active && !Field<bool>(form, "_busy"));
+                Assert.Equal("stopped", home.Read("presentation"));
+                Assert.Equal("flags=0x80000000", home.Read("execution-state"));
+
+                var hotkey = Message.Create(form.Handle, 0x0312, (IntPtr)0x5349, IntPtr.Zero);
+                Call(form, "WndProc", hotkey);
+                TestHome.Pump(() => engine.Active && !Field<bool>(form, "_busy"));
+
+                TrayItem(form, "종료").PerformClick();   // exit turns the mode off first
+                Assert.False(engine.Active);
+                Assert.Equal("stopped", home.Read("presentation"));
+                Assert.True(form.IsDisposed);
+            }
+        }
+
+        [Fact]
+        public void OptionSwitchesAndTheirTrayTwinsFlipSaveAndStayInStep()
+        {
+            using (new TestHome())
+            {
+                var settings = new AppSettings();
+                var form = Open(settings, new PresenterEngine(settings));
+                var mute = Field<SwitchRow>(form, "_switchMute");
+
+                Click(mute);
+                Assert.False(mute.Checked);
+                Assert.False(AppSettings.Load().MuteAudio);
+                Assert.False(((ToolStripMenuItem)TrayItem(form, "다른 앱 소리 음소거")).Checked);
+
+                TrayItem(form, "다른 앱 소리 음소거").PerformClick();
+                Assert.True(mute.Checked);
+                Assert.True(AppSettings.Load().MuteAudio);
+
+                TrayItem(form, "브라우저 소리 유지").PerformClick();
+                Assert.False(Field<SwitchRow>(form, "_switchBrowser").Checked);
+                Assert.Contains("브라우저 소리=함께 음소거", SummaryRows(form));
+
+                const string run = @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Run";
+                Click(Field<SwitchRow>(form, "_switchStartup"));
+                Assert.EndsWith(Application.ExecutablePath + "\" --tray", (string)Registry.GetValue(run, "SilentPresenter", null));
+                Click(Field<SwitchRow>(form, "_switchStartup"));
+                Assert.Null(Registry.GetValue(run, "SilentPresenter", null));
+                Assert.False(AppSettings.Load().StartWithWindows);
+                Exit(form);
+            }
+        }
+
+        [Fact]
+        public void AutoDetectNeedsTwoTicksInARowAndEndsOnlyWhatItStarted()
+        {
+            using (var home = new TestHome())
+            {
+                var settings = new AppSettings { DoNotDisturb = false, MuteAudio = false };
+                var engine = new PresenterEngine(settings);
+                var form = Open(settings, engine);
+                Field<Timer>(form, "_autoTimer").Stop();
+                int show = home.StartApp("POWERPNT");
+                string slideShow = "class=screenClass\npid=" + show + "\nwindow=0 0 1920 1080\n";
+
+                home.Write("foreground", slideShow);
+                Call(form, "AutoTick");
+                home.Write("foreground", "");
+                Call(form, "AutoTick");           // the streak is broken
+                home.Write("foreground", slideShow);
+                Call(form, "AutoTick");
+                Assert.False(engine.Active);
+                Call(form, "AutoTick");
+                TestHome.Pump(() => engine.Active && !Field<bool>(form, "_busy"));
+                Assert.True(engine.AutoActive);
+
+                home.Write("foreground", "");
+                Call(form, "AutoTick");
+                Assert.True(engine.Active);
+                Call(form, "AutoTick");
+                TestHome.Pump(() => !engine.Active && !Field<bool>(form, "_busy"));
+
+                Click(Field<PillButton>(form, "_button"));   // started by hand: detection leaves it on
+                TestHome.Pump(() => engine.Active && !Field<bool>(form, "_busy"));
+                Call(form, "AutoTick");
+                Call(form, "AutoTick");
+                Call(form, "AutoTick");
+                Assert.True(engine.Active);
+                Exit(form);
+            }
+        }
+    }
+}
