@@ -12,6 +12,7 @@ fi
 export LD_LIBRARY_PATH="$out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" PATH="$out:$PATH"
 export WINHOST_DIR="${WINHOST_DIR:-$HOME/.winhost}"
 mkdir -p "$WINHOST_DIR"
+[ -e "$WINHOST_DIR/sessions" ] || : > "$WINHOST_DIR/sessions"   # no app is playing yet
 if [ -z "$DISPLAY" ]; then
     exec xvfb-run -a mono "$out/SilentPresenter.exe" "$@"
 fi

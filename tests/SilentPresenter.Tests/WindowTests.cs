@@ -9,18 +9,17 @@ using Xunit;
 namespace SilentPresenter.Tests
 {
     /// <summary>
-    /// The window and tray jobs, on MainForm joined to an engine as Program joins them, under Xvfb.
-    /// A click is the control's own OnClick; the hotkey is WM_HOTKEY through MainForm.WndProc.
+    /// Drives MainForm as a user would: a click is the control's own OnClick, a tray item is
+    /// clicked on the menu that opening the tray builds.
     /// </summary>
-    [Collection("host")]
-    public class WindowTests
+    static class Ui
     {
-        static T Field<T>(object target, string name)
+        public static T Field<T>(object target, string name)
         {
             return (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
         }
 
-        static object Call(object target, string name, params object[] args)
+        public static object Call(object target, string name, params object[] args)
         {
             Type type = target.GetType();
             MethodInfo method = null;
@@ -29,20 +28,20 @@ namespace SilentPresenter.Tests
             return method.Invoke(target, args);
         }
 
-        static void Click(Control control) { Call(control, "OnClick", EventArgs.Empty); }
+        public static void Click(Control control) { Call(control, "OnClick", EventArgs.Empty); }
 
-        static ToolStripItem TrayItem(MainForm form, string text)
+        public static ToolStripItem TrayItem(MainForm form, string text)
         {
             Call(form, "BuildTrayMenu");
             return Field<ContextMenuStrip>(form, "_menu").Items.Cast<ToolStripItem>().First(i => i.Text == text);
         }
 
-        static List<string> SummaryRows(MainForm form)
+        public static List<string> SummaryRows(MainForm form)
         {
             return Field<RowsCard>(form, "_rowsCard").Rows.Select(r => r.Label + "=" + r.Value).ToList();
         }
 
-        static MainForm Open(AppSettings settings, PresenterEngine engine)
+        public static MainForm Open(AppSettings settings, PresenterEngine engine)
         {
             var form = new MainForm(settings, engine);
             form.Show();
@@ -50,32 +49,40 @@ namespace SilentPresenter.Tests
             return form;
         }
 
-        static void Exit(MainForm form)
+        public static void Exit(MainForm form)
         {
             var exit = form.Controls.OfType<LinkLabel>().Single(l => l.Text == "프로그램 종료");
             Call(exit, "OnLinkClicked", new LinkLabelLinkClickedEventArgs(exit.Links[0]));
             Assert.True(form.IsDisposed);
         }
+    }
 
+    /// <summary>
+    /// The window and tray jobs, on MainForm joined to an engine as Program joins them, under Xvfb.
+    /// A click is the control's own OnClick; the hotkey is WM_HOTKEY through MainForm.WndProc.
+    /// </summary>
+    [Collection("host")]
+    public class WindowTests
+    {
         [Fact]
         public void WindowShowsItsCardsButtonSwitchesAndNote()
         {
             using (new TestHome())
             {
-                var form = Open(new AppSettings(), new PresenterEngine(new AppSettings()));
+                var form = Ui.Open(new AppSettings(), new PresenterEngine(new AppSettings()));
                 Assert.Equal("발표 모드", form.Text);
-                Assert.Equal("발표 모드 꺼짐", Field<StatusCard>(form, "_statusCard").Headline);
-                Assert.Equal("발표 모드 시작", Field<PillButton>(form, "_button").Text);
-                var captions = Field<CardPanel>(form, "_optionsCard").Controls.OfType<SwitchRow>().Select(r => r.Caption).ToList();
+                Assert.Equal("발표 모드 꺼짐", Ui.Field<StatusCard>(form, "_statusCard").Headline);
+                Assert.Equal("발표 모드 시작", Ui.Field<PillButton>(form, "_button").Text);
+                var captions = Ui.Field<CardPanel>(form, "_optionsCard").Controls.OfType<SwitchRow>().Select(r => r.Caption).ToList();
                 Assert.Equal(new[] { "방해 금지 / 집중 지원", "다른 앱 소리 음소거", "브라우저 소리 유지 (YouTube 등)",
                                      "화면 보호기·절전 방지", "프레젠테이션 자동 감지", "Windows 시작 시 자동 실행" }, captions);
-                Assert.Contains("다른 앱 소리=—", SummaryRows(form));
+                Assert.Contains("다른 앱 소리=—", Ui.SummaryRows(form));
                 Assert.Contains(form.Controls.OfType<Label>(), l => l.Text.StartsWith("우선 순위 알림"));
 
                 form.Close();                     // closing only hides to the tray
                 Assert.False(form.Visible);
                 Assert.False(form.IsDisposed);
-                Exit(form);
+                Ui.Exit(form);
             }
         }
 
@@ -90,7 +97,7 @@ namespace SilentPresenter.Tests
                 Assert.False(form.Visible);
 
                 form.ShowMenuPreview(320, 220);
-                var menu = Field<ContextMenuStrip>(form, "_menu");
+                var menu = Ui.Field<ContextMenuStrip>(form, "_menu");
                 Assert.True(menu.Visible);
                 Assert.Equal(new[] { "발표 모드", "대기 중 · 알림 정상", "", "발표 모드 켜기", "설정 창 열기", "",
                                      "방해 금지 / 집중 지원", "다른 앱 소리 음소거", "브라우저 소리 유지", "프레젠테이션 자동 감지", "", "종료" },
@@ -98,7 +105,7 @@ namespace SilentPresenter.Tests
                 menu.Close();
                 menu.Items.Cast<ToolStripItem>().First(i => i.Text == "설정 창 열기").PerformClick();
                 Assert.True(form.Visible);
-                Exit(form);
+                Ui.Exit(form);
             }
         }
 
@@ -109,25 +116,25 @@ namespace SilentPresenter.Tests
             {
                 var settings = new AppSettings { DoNotDisturb = false, MuteAudio = false };
                 var engine = new PresenterEngine(settings);
-                var form = Open(settings, engine);
+                var form = Ui.Open(settings, engine);
 
-                Click(Field<PillButton>(form, "_button"));
-                TestHome.Pump(() => engine.Active && !Field<bool>(form, "_busy"));
+                Ui.Click(Ui.Field<PillButton>(form, "_button"));
+                TestHome.Pump(() => engine.Active && !Ui.Field<bool>(form, "_busy"));
                 Assert.Equal("started", home.Read("presentation"));
-                Assert.Contains("화면 보호기·절전=방지 중", SummaryRows(form));
-                Assert.Contains("프레젠테이션 설정=적용 중", SummaryRows(form));
-                Assert.Equal("발표 모드 끄기 (원래대로)", Field<PillButton>(form, "_button").Text);
+                Assert.Contains("화면 보호기·절전=방지 중", Ui.SummaryRows(form));
+                Assert.Contains("프레젠테이션 설정=적용 중", Ui.SummaryRows(form));
+                Assert.Equal("발표 모드 끄기 (원래대로)", Ui.Field<PillButton>(form, "_button").Text);
 
-                TrayItem(form, "발표 모드 끄기").PerformClick();
-                TestHome.Pump(() => !engine.Active && !Field<bool>(form, "_busy"));
+                Ui.TrayItem(form, "발표 모드 끄기").PerformClick();
+                TestHome.Pump(() => !engine.Active && !Ui.Field<bool>(form, "_busy"));
                 Assert.Equal("stopped", home.Read("presentation"));
                 Assert.Equal("flags=0x80000000", home.Read("execution-state"));
 
                 var hotkey = Message.Create(form.Handle, 0x0312, (IntPtr)0x5349, IntPtr.Zero);
-                Call(form, "WndProc", hotkey);
-                TestHome.Pump(() => engine.Active && !Field<bool>(form, "_busy"));
+                Ui.Call(form, "WndProc", hotkey);
+                TestHome.Pump(() => engine.Active && !Ui.Field<bool>(form, "_busy"));
 
-                TrayItem(form, "종료").PerformClick();   // exit turns the mode off first
+                Ui.TrayItem(form, "종료").PerformClick();   // exit turns the mode off first
                 Assert.False(engine.Active);
                 Assert.Equal("stopped", home.Read("presentation"));
                 Assert.True(form.IsDisposed);
@@ -140,29 +147,29 @@ namespace SilentPresenter.Tests
             using (new TestHome())
             {
                 var settings = new AppSettings();
-                var form = Open(settings, new PresenterEngine(settings));
-                var mute = Field<SwitchRow>(form, "_switchMute");
+                var form = Ui.Open(settings, new PresenterEngine(settings));
+                var mute = Ui.Field<SwitchRow>(form, "_switchMute");
 
-                Click(mute);
+                Ui.Click(mute);
                 Assert.False(mute.Checked);
                 Assert.False(AppSettings.Load().MuteAudio);
-                Assert.False(((ToolStripMenuItem)TrayItem(form, "다른 앱 소리 음소거")).Checked);
+                Assert.False(((ToolStripMenuItem)Ui.TrayItem(form, "다른 앱 소리 음소거")).Checked);
 
-                TrayItem(form, "다른 앱 소리 음소거").PerformClick();
+                Ui.TrayItem(form, "다른 앱 소리 음소거").PerformClick();
                 Assert.True(mute.Checked);
                 Assert.True(AppSettings.Load().MuteAudio);
 
-                TrayItem(form, "브라우저 소리 유지").PerformClick();
-                Assert.False(Field<SwitchRow>(form, "_switchBrowser").Checked);
-                Assert.Contains("브라우저 소리=함께 음소거", SummaryRows(form));
+                Ui.TrayItem(form, "브라우저 소리 유지").PerformClick();
+                Assert.False(Ui.Field<SwitchRow>(form, "_switchBrowser").Checked);
+                Assert.Contains("브라우저 소리=함께 음소거", Ui.SummaryRows(form));
 
                 const string run = @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Run";
-                Click(Field<SwitchRow>(form, "_switchStartup"));
+                Ui.Click(Ui.Field<SwitchRow>(form, "_switchStartup"));
                 Assert.EndsWith(Application.ExecutablePath + "\" --tray", (string)Registry.GetValue(run, "SilentPresenter", null));
-                Click(Field<SwitchRow>(form, "_switchStartup"));
+                Ui.Click(Ui.Field<SwitchRow>(form, "_switchStartup"));
                 Assert.Null(Registry.GetValue(run, "SilentPresenter", null));
                 Assert.False(AppSettings.Load().StartWithWindows);
-                Exit(form);
+                Ui.Exit(form);
             }
         }
 
@@ -173,35 +180,35 @@ namespace SilentPresenter.Tests
             {
                 var settings = new AppSettings { DoNotDisturb = false, MuteAudio = false };
                 var engine = new PresenterEngine(settings);
-                var form = Open(settings, engine);
-                Field<Timer>(form, "_autoTimer").Stop();
+                var form = Ui.Open(settings, engine);
+                Ui.Field<Timer>(form, "_autoTimer").Stop();
                 int show = home.StartApp("POWERPNT");
                 string slideShow = "class=screenClass\npid=" + show + "\nwindow=0 0 1920 1080\n";
 
                 home.Write("foreground", slideShow);
-                Call(form, "AutoTick");
+                Ui.Call(form, "AutoTick");
                 home.Write("foreground", "");
-                Call(form, "AutoTick");           // the streak is broken
+                Ui.Call(form, "AutoTick");           // the streak is broken
                 home.Write("foreground", slideShow);
-                Call(form, "AutoTick");
+                Ui.Call(form, "AutoTick");
                 Assert.False(engine.Active);
-                Call(form, "AutoTick");
-                TestHome.Pump(() => engine.Active && !Field<bool>(form, "_busy"));
+                Ui.Call(form, "AutoTick");
+                TestHome.Pump(() => engine.Active && !Ui.Field<bool>(form, "_busy"));
                 Assert.True(engine.AutoActive);
 
                 home.Write("foreground", "");
-                Call(form, "AutoTick");
+                Ui.Call(form, "AutoTick");
                 Assert.True(engine.Active);
-                Call(form, "AutoTick");
-                TestHome.Pump(() => !engine.Active && !Field<bool>(form, "_busy"));
+                Ui.Call(form, "AutoTick");
+                TestHome.Pump(() => !engine.Active && !Ui.Field<bool>(form, "_busy"));
 
-                Click(Field<PillButton>(form, "_button"));   // started by hand: detection leaves it on
-                TestHome.Pump(() => engine.Active && !Field<bool>(form, "_busy"));
-                Call(form, "AutoTick");
-                Call(form, "AutoTick");
-                Call(form, "AutoTick");
+                Ui.Click(Ui.Field<PillButton>(form, "_button"));   // started by hand: detection leaves it on
+                TestHome.Pump(() => engine.Active && !Ui.Field<bool>(form, "_busy"));
+                Ui.Call(form, "AutoTick");
+                Ui.Call(form, "AutoTick");
+                Ui.Call(form, "AutoTick");
                 Assert.True(engine.Active);
-                Exit(form);
+                Ui.Exit(form);
             }
         }
     }
