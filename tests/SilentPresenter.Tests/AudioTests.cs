@@ -105,7 +105,7 @@ namespace SilentPresenter.Tests
                 int zoom = home.StartApp("zoom");
                 home.Sessions(Line(zoom, false, "{zoom}"));
                 Ui.TrayItem(form, "발표 모드 켜기").PerformClick();
-                TestHome.Pump(() => engine.Active && !Ui.Field<bool>(form, "_busy"));
+                Ui.AwaitMode(form, engine, true);
                 Assert.Contains("다른 앱 소리=음소거 (1개 앱)", Ui.SummaryRows(form));
 
                 home.Sessions(Line(zoom, true, "{zoom}"), Line(home.StartApp("discord"), false, "{late}"));

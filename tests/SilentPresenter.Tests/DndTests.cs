@@ -116,7 +116,7 @@ namespace SilentPresenter.Tests
                 var engine = new PresenterEngine(settings);
                 var form = Ui.Open(settings, engine);
                 Ui.Click(Ui.Field<PillButton>(form, "_button"));
-                TestHome.Pump(() => engine.Active && !Ui.Field<bool>(form, "_busy"));
+                Ui.AwaitMode(form, engine, true);
                 Assert.Equal("on", home.Read("dnd"));
                 Assert.Contains("방해 금지 / 집중 지원=켜짐", Ui.SummaryRows(form));
                 Ui.Exit(form);

@@ -28,6 +28,12 @@ namespace SilentPresenter.Tests
             return method.Invoke(target, args);
         }
 
+        /// <summary>Runs the UI until the engine is in that mode and the window has taken the result.</summary>
+        public static void AwaitMode(MainForm form, PresenterEngine engine, bool active)
+        {
+            TestHome.Pump(() => engine.Active == active && !Field<bool>(form, "_busy"));
+        }
+
         public static void Click(Control control) { Call(control, "OnClick", EventArgs.Empty); }
 
         public static ToolStripItem TrayItem(MainForm form, string text)
@@ -119,20 +125,20 @@ namespace SilentPresenter.Tests
                 var form = Ui.Open(settings, engine);
 
                 Ui.Click(Ui.Field<PillButton>(form, "_button"));
-                TestHome.Pump(() => engine.Active && !Ui.Field<bool>(form, "_busy"));
+                Ui.AwaitMode(form, engine, true);
                 Assert.Equal("started", home.Read("presentation"));
                 Assert.Contains("화면 보호기·절전=방지 중", Ui.SummaryRows(form));
                 Assert.Contains("프레젠테이션 설정=적용 중", Ui.SummaryRows(form));
                 Assert.Equal("발표 모드 끄기 (원래대로)", Ui.Field<PillButton>(form, "_button").Text);
 
                 Ui.TrayItem(form, "발표 모드 끄기").PerformClick();
-                TestHome.Pump(() => !engine.Active && !Ui.Field<bool>(form, "_busy"));
+                Ui.AwaitMode(form, engine, false);
                 Assert.Equal("stopped", home.Read("presentation"));
                 Assert.Equal("flags=0x80000000", home.Read("execution-state"));
 
                 var hotkey = Message.Create(form.Handle, 0x0312, (IntPtr)0x5349, IntPtr.Zero);
                 Ui.Call(form, "WndProc", hotkey);
-                TestHome.Pump(() => engine.Active && !Ui.Field<bool>(form, "_busy"));
+                Ui.AwaitMode(form, engine, true);
 
                 Ui.TrayItem(form, "종료").PerformClick();   // exit turns the mode off first
                 Assert.False(engine.Active);
@@ -193,17 +199,17 @@ namespace SilentPresenter.Tests
                 Ui.Call(form, "AutoTick");
                 Assert.False(engine.Active);
                 Ui.Call(form, "AutoTick");
-                TestHome.Pump(() => engine.Active && !Ui.Field<bool>(form, "_busy"));
+                Ui.AwaitMode(form, engine, true);
                 Assert.True(engine.AutoActive);
 
                 home.Write("foreground", "");
                 Ui.Call(form, "AutoTick");
                 Assert.True(engine.Active);
                 Ui.Call(form, "AutoTick");
-                TestHome.Pump(() => !engine.Active && !Ui.Field<bool>(form, "_busy"));
+                Ui.AwaitMode(form, engine, false);
 
                 Ui.Click(Ui.Field<PillButton>(form, "_button"));   // started by hand: detection leaves it on
-                TestHome.Pump(() => engine.Active && !Ui.Field<bool>(form, "_busy"));
+                Ui.AwaitMode(form, engine, true);
                 Ui.Call(form, "AutoTick");
                 Ui.Call(form, "AutoTick");
                 Ui.Call(form, "AutoTick");
