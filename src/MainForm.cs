@@ -478,6 +478,13 @@ namespace SilentPresenter
             // Timers stop first so no tick can start an apply while the app is shutting down.
             _autoTimer.Stop();
             _refreshTimer.Stop();
+            // A change still running on the pool thread is waited for, so a mode it turns on is
+            // seen as active below and turned off again before the process exits.
+            while (_busy)
+            {
+                System.Windows.Forms.Application.DoEvents();
+                Thread.Sleep(50);
+            }
             if (_engine.Active)
             {
                 string message;
