@@ -260,13 +260,14 @@ namespace SilentPresenter
                 if (toggleOk)
                 {
                     ConsoleHost.WriteLine("[통과] 방해 금지 켜기/끄기");
-                    // The original state is put back only after a successful toggle; on failure
-                    // the message shows the error text from the attempted toggle.
+                    // The original state is put back whenever the toggle went through, also when
+                    // the read-back disagreed (below); a failed toggle shows its error text.
                     Dnd.SetState(dnd.Value, out restoreError);
                 }
                 else
                 {
-                    ConsoleHost.WriteLine("[실패] 방해 금지 제어: " + restoreError);
+                    if (toggled) Dnd.SetState(dnd.Value, out restoreError);
+                    ConsoleHost.WriteLine("[실패] 방해 금지 제어: " + (toggled ? "바꾼 상태를 다시 읽지 못했습니다." : restoreError));
                     failures++;
                 }
             }
