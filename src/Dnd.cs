@@ -253,7 +253,7 @@ namespace SilentPresenter {
                 CollectChoices(target, new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.RadioButton));
                 if (target.Found) return target;
 
-                // List items are tried only when no radio button matched either hint list.
+                // List items are tried only when the radio buttons gave no usable choice.
                 CollectChoices(target, new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.ListItem));
             } catch (Exception e) {
                 Log.Write("방해 금지 컨트롤 탐색 실패: " + e.Message);
@@ -273,6 +273,8 @@ namespace SilentPresenter {
                     if (target.Alarms == null && ContainsHint(name, AlarmsNameHints)) target.Alarms = element;
                     else if (target.Off == null && EqualsHint(name, OffNameHints)) target.Off = element;
                 }
+                // A lone Off may belong to any application, so it counts only beside an Alarms choice.
+                if (target.Alarms == null) target.Off = null;
             } catch (Exception e) {
                 Log.Write("방해 금지 선택 항목 탐색 실패: " + e.Message);
             }
@@ -452,7 +454,7 @@ namespace SilentPresenter {
                 if (Array.IndexOf(before, id) >= 0) continue;
                 if (Exists(id)) continue;
                 var item = new SpawnedSettings { Id = id };
-                try { item.StartTime = Process.GetProcessById(id).StartTime; } catch { continue; }
+                try { using (var process = Process.GetProcessById(id)) item.StartTime = process.StartTime; } catch { continue; }
                 Spawned.Add(item);
             }
         }
@@ -470,8 +472,8 @@ namespace SilentPresenter {
         static void KillSpawned() {
             foreach (var item in Spawned.ToArray()) {
                 try {
-                    var process = Process.GetProcessById(item.Id);
-                    if (!process.HasExited && process.StartTime == item.StartTime) process.Kill();
+                    using (var process = Process.GetProcessById(item.Id))
+                        if (!process.HasExited && process.StartTime == item.StartTime) process.Kill();
                 } catch {
                 }
             }
