@@ -358,13 +358,19 @@ static const char *guid_text(const GUID *g, char *text)
     return text;
 }
 
+/* Whether objects of that kind answer for the interface id, besides IUnknown. */
+static int answers(enum kind kind, const char *iid)
+{
+    const char *const *ids = interface_ids[kind];
+    return !strcmp(iid, ids[0]) || (ids[1] && !strcmp(iid, ids[1]));
+}
+
 static HRESULT QueryInterface(object *o, const GUID *iid, void **out)
 {
     char text[40];
-    const char *const *ids = interface_ids[o->kind];
     guid_text(iid, text);
     *out = NULL;
-    if (!strcmp(text, IID_IUnknown) || !strcmp(text, ids[0]) || (ids[1] && !strcmp(text, ids[1]))) *out = o;
+    if (!strcmp(text, IID_IUnknown) || answers(o->kind, text)) *out = o;
     else if (o->kind == SESSION && !strcmp(text, IID_ISimpleAudioVolume)) *out = &o->volume_vtbl;
     if (!*out) return E_NOINTERFACE;
     o->refs++;
@@ -429,7 +435,7 @@ static HRESULT Activate(object *self, const GUID *iid, DWORD context, void *para
     (void)self; (void)context; (void)params;
     guid_text(iid, text);
     for (int kind = ENDPOINT_VOLUME; kind <= SESSION_MANAGER; kind++) {
-        if (!strcmp(text, interface_ids[kind][0]) || (interface_ids[kind][1] && !strcmp(text, interface_ids[kind][1]))) {
+        if (answers(kind, text)) {
             *out = new_object(kind);
             return S_OK;
         }
