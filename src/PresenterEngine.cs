@@ -9,13 +9,8 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
 using System.IO;
-using System.Runtime.InteropServices.ComTypes;
 using System.Text;
-using System.Windows.Automation;
-using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace SilentPresenter
 {
