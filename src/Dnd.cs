@@ -73,7 +73,7 @@ namespace SilentPresenter {
         public static bool? GetState() {
             lock (Sync) {
                 var target = EnsureReady(true);
-                return target == null ? (bool?)null : ReadState(target);
+                return target == null ? null : ReadState(target);
             }
         }
 

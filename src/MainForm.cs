@@ -477,7 +477,7 @@ namespace SilentPresenter
             // seen as active below and turned off again before the process exits.
             while (_busy)
             {
-                System.Windows.Forms.Application.DoEvents();
+                Application.DoEvents();
                 Thread.Sleep(50);
             }
             if (_engine.Active)
@@ -492,7 +492,7 @@ namespace SilentPresenter
             // after exit.
             if (_tray != null) { _tray.Visible = false; _tray.Dispose(); }
             Close();
-            System.Windows.Forms.Application.Exit();
+            Application.Exit();
         }
 
         // ------------------------------------------------------------------ 자동 감지

@@ -265,9 +265,9 @@ namespace SilentPresenter
                 // Session ids are the sessions this engine muted and will unmute on restore.
                 foreach (string id in AudioSessions.GetMutedIds()) sb.AppendLine("Session=" + id);
                 foreach (string id in AudioSessions.GetPreMutedIds()) sb.AppendLine("PreSession=" + id);  // 원래 꺼진 세션을 기록해 두어야 복원 때 소리를 켜지 않는다
-                System.IO.File.WriteAllText(Paths.StateFile, sb.ToString(), Encoding.UTF8);
+                File.WriteAllText(Paths.StateFile, sb.ToString(), Encoding.UTF8);
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 // 런타임 상태는 복원 신호일 뿐이다 — 이미 적용된 동작을 되돌리지는 않고 사유만 남긴다.
                 Log.Write("상태 저장 실패: " + e.Message);
@@ -276,8 +276,8 @@ namespace SilentPresenter
 
         void ClearRuntimeState()
         {
-            try { if (System.IO.File.Exists(Paths.StateFile)) System.IO.File.Delete(Paths.StateFile); }
-            catch (System.Exception e) { Log.Write("상태 파일 삭제 실패: " + e.Message); }  // 남으면 유령 상태로 다시 뜬다
+            try { if (File.Exists(Paths.StateFile)) File.Delete(Paths.StateFile); }
+            catch (Exception e) { Log.Write("상태 파일 삭제 실패: " + e.Message); }  // 남으면 유령 상태로 다시 뜬다
         }
 
         /// <summary>
@@ -290,7 +290,7 @@ namespace SilentPresenter
             {
                 try
                 {
-                    if (!System.IO.File.Exists(Paths.StateFile)) return false;
+                    if (!File.Exists(Paths.StateFile)) return false;
                     bool active = false;
                     bool dnd = false;
                     bool toast = false;
@@ -301,7 +301,7 @@ namespace SilentPresenter
                     DateTime startedAt = DateTime.Now;
                     var sessions = new List<string>();
                     var preSessions = new List<string>();
-                    foreach (string rawLine in System.IO.File.ReadAllLines(Paths.StateFile, Encoding.UTF8))
+                    foreach (string rawLine in File.ReadAllLines(Paths.StateFile, Encoding.UTF8))
                     {
                         string line = rawLine.Trim();
                         int sep = line.IndexOf('=');
@@ -346,7 +346,7 @@ namespace SilentPresenter
                     AudioSessions.LoadPreMutedIds(preSessions);
                     return true;
                 }
-                catch (System.Exception e)
+                catch (Exception e)
                 {
                     Log.Write("상태 복원 실패: " + e.Message);
                     return false;
