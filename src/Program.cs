@@ -109,13 +109,12 @@ namespace SilentPresenter
                 }
                 AppSettings settings = AppSettings.Load();
                 PresenterEngine engine = new PresenterEngine(settings);
-                EventHandler onLoad = null;
                 using (MainForm preview = new MainForm(settings, engine))
                 {
                     preview.StartHidden = true;
                     // BeginInvoke queues the preview until after Load has returned, so the menu is
                     // shown once the form's handle and layout exist.
-                    preview.Load += onLoad = delegate
+                    preview.Load += delegate
                     {
                         preview.BeginInvoke(new MethodInvoker(() => preview.ShowMenuPreview(320, 220)));
                     };
@@ -277,9 +276,9 @@ namespace SilentPresenter
                 failures++;
             }
 
-            // ES_CONTINUOUS | ES_SYSTEM_REQUIRED | ES_DISPLAY_REQUIRED, then ES_CONTINUOUS alone
-            uint flags = Native.SetThreadExecutionState(0x80000003u);
-            Native.SetThreadExecutionState(0x80000000u);
+            uint flags = Native.SetThreadExecutionState(Native.ES_CONTINUOUS |
+                                                        Native.ES_SYSTEM_REQUIRED | Native.ES_DISPLAY_REQUIRED);
+            Native.SetThreadExecutionState(Native.ES_CONTINUOUS);
             // SetThreadExecutionState returns the previous state flags, or zero when the request
             // fails, so a non-zero result from the first call counts as accepted.
             if (flags != 0)
