@@ -621,8 +621,8 @@ namespace SilentPresenter
 
             // The same icon serves the tray and the window, so both always show the same state.
             Icon trayIcon = active ? _iconActive : _iconIdle;
-            if (_tray != null) { _tray.Icon = trayIcon; }
-            if (_tray != null) { _tray.Text = active ? "발표 모드 · 켜짐" : "발표 모드"; }
+            _tray.Icon = trayIcon;
+            _tray.Text = active ? "발표 모드 · 켜짐" : "발표 모드";
             Icon = trayIcon;
             if (_logo != null)
             {
@@ -647,11 +647,10 @@ namespace SilentPresenter
             }
 
             // 활성화 요약
-            bool engineActive = _engine.Active;
             List<RowsCard.Row> rows = new List<RowsCard.Row>();
             // While inactive, the DnD and mute rows show a dash; the browser row always reflects
             // the setting because it applies regardless of state.
-            if (engineActive)
+            if (active)
             {
                 bool dndOn = dndState == true;
                 rows.Add(MakeRow("방해 금지 / 집중 지원", dndOn ? "켜짐" : "꺼짐", dndOn));
@@ -669,11 +668,11 @@ namespace SilentPresenter
             // Awake and presentation rows are highlighted only when the engine is active and that
             // part was actually applied.
             rows.Add(MakeRow("화면 보호기·절전",
-                             engineActive ? (_engine.AwakeApplied ? "방지 중" : "해제") : "—",
-                             engineActive && _engine.AwakeApplied));
+                             active ? (_engine.AwakeApplied ? "방지 중" : "해제") : "—",
+                             active && _engine.AwakeApplied));
             rows.Add(MakeRow("프레젠테이션 설정",
-                             engineActive ? (_engine.PresentationApplied ? "적용 중" : "해제") : "—",
-                             engineActive && _engine.PresentationApplied));
+                             active ? (_engine.PresentationApplied ? "적용 중" : "해제") : "—",
+                             active && _engine.PresentationApplied));
             _rowsCard.SetRows(rows);
         }
 
