@@ -452,14 +452,14 @@ namespace SilentPresenter {
         static void TrackSpawned(int[] before) {
             foreach (var id in GetSettingsProcessIds()) {
                 if (Array.IndexOf(before, id) >= 0) continue;
-                if (Exists(id)) continue;
+                if (IsTracked(id)) continue;
                 var item = new SpawnedSettings { Id = id };
                 try { using (var process = Process.GetProcessById(id)) item.StartTime = process.StartTime; } catch { continue; }
                 Spawned.Add(item);
             }
         }
 
-        static bool Exists(int pid) {
+        static bool IsTracked(int pid) {
             foreach (var item in Spawned) if (item.Id == pid) return true;
             return false;
         }
